@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -11,6 +10,7 @@ namespace DumpAndroidApps.Tests
     public class DumpTests
     {
         private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
+        private const string Prompt = "Press any key to continue...";
 
         [Fact]
         public void WholeRun_DumpsAppsFoldersAndFrameworks_AndNextRunTakesNextFolder()
@@ -114,17 +114,17 @@ namespace DumpAndroidApps.Tests
                 proc.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
                 proc.BeginOutputReadLine();
                 DateTime end = DateTime.Now.AddMinutes(2);
-                while (!proc.HasExited && !Text(output).Contains("Press any key to continue...") && DateTime.Now < end)
+                while (!proc.HasExited && !Text(output).Contains(Prompt) && DateTime.Now < end)
                     Thread.Sleep(100);
                 Thread.Sleep(500);
-                if (Text(output).Contains("Press any key to continue..."))
+                if (Text(output).Contains(Prompt))
                 {
                     Assert.False(proc.HasExited);
                     proc.StandardInput.Write("x");
                     proc.StandardInput.Flush();
                 }
                 Assert.True(proc.WaitForExit(60000));
-                proc.WaitForExit();
+                proc.WaitForExit(); // lets the asynchronous reader take the last output
             }
             return Text(output);
         }
