@@ -193,11 +193,11 @@ namespace DumpAndroidApps
                     proc.WaitForExit(15000);
                     // Each entry is cut to its folder, e.g. /system/framework/core.jar gives
                     // /system/framework/; the set keeps each folder once.
-                    IEnumerable<string> frString = frLine.Split(':').Where((x) => x.Contains("/"))
-                                                         .Select((x) => {
-                                                             return x.Substring(0, x.LastIndexOf("/") + 1);
-                                                         });
-                    systemFrameworks = new HashSet<string>(frString);
+                    IEnumerable<string> frPaths = frLine.Split(':').Where((x) => x.Contains("/"))
+                                                        .Select((x) => {
+                                                            return x.Substring(0, x.LastIndexOf("/") + 1);
+                                                        });
+                    systemFrameworks = new HashSet<string>(frPaths);
                 }
             }
             catch
